@@ -213,11 +213,12 @@ internal sealed class AccountingWindow : Form
     private async Task<bool> SyncShell()
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
+        var server = Environment.GetEnvironmentVariable("DRALANOR_SERVER") ?? "https://accounting.drasavo.example";
 
         string build;
         try
         {
-            var info = await http.GetStringAsync("https://accounting.drasavo.example/api/app-build");
+            var info = await http.GetStringAsync(server + "/api/app-build");
             using var doc = JsonDocument.Parse(info);
             if (!doc.RootElement.TryGetProperty("build", out var b))
             {
@@ -257,7 +258,7 @@ internal sealed class AccountingWindow : Form
 
         foreach (var rel in ShellFiles)
         {
-            var bytes = await http.GetByteArrayAsync("https://accounting.drasavo.example/" + rel);
+            var bytes = await http.GetByteArrayAsync(server + "/" + rel);
             if (bytes.Length == 0)
             {
                 return false;
@@ -292,7 +293,7 @@ internal sealed class AccountingWindow : Form
 
     private static string ZipBesideExe()
     {
-        var exe = Environment.ProcessPath;
+        var exe = System.Reflection.Assembly.GetEntryAssembly()?.Location;
         var dir = string.IsNullOrEmpty(exe) ? AppContext.BaseDirectory : Path.GetDirectoryName(exe)!;
         return Path.Combine(dir, "shell.zip");
     }

@@ -1,0 +1,1 @@
+document.getElementById("app").dataset.engine = String(window.engine.ready);

@@ -1,0 +1,1 @@
+window.engine = { ready: true };
