@@ -26,8 +26,8 @@ public sealed class AccountingServer : IDisposable
     private static void Main(string[] args)
     {
         using var server = new AccountingServer(args[0], args[1], Console.Out);
-        Console.WriteLine($"Serving {args[0]} at {args[1]} as build {server.Build()}; Enter stops.");
-        Console.ReadLine();
+        Console.WriteLine($"Serving {args[0]} at {args[1]} as build {server.Build()}; Ctrl+C stops.");
+        Thread.Sleep(Timeout.Infinite);
     }
 
     public string Build()
