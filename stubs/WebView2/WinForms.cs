@@ -17,7 +17,7 @@ public class WebView2 : TextBox
 
     public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
     {
-        CoreWebView2 = new CoreWebView2(environment, text => Text = text.Replace("\r\n", "\n").Replace("\n", "\r\n"));
+        CoreWebView2 = new CoreWebView2(environment, text => Text = text);
         return Task.CompletedTask;
     }
 }
