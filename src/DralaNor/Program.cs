@@ -323,6 +323,8 @@ internal sealed class AccountingWindow : Form
         {
             ZipFile.ExtractToDirectory(zipPath, temp);
 
+            // The bundle may be older than the synced build it overwrites: let the next sync fetch it again.
+            File.Delete(Path.Combine(cacheRoot, "build.txt"));
             foreach (var rel in ShellFiles)
             {
                 var from = Path.Combine(temp, rel.Replace('/', Path.DirectorySeparatorChar));

@@ -145,6 +145,13 @@ public sealed class AccountingWindowTests : IDisposable
         PumpUntilLogged(log, before + "GET /api/app-build 200");
         Assert.Equal(before + "GET /api/app-build 200" + Environment.NewLine, log.ToString());
         Assert.Equal("local", File.ReadAllText(app));
+
+        // A new bundle overwrites the synced files, so the same build comes in again.
+        File.WriteAllText(Path.Combine(Shell, "bundled.txt"), "older");
+        before = log.ToString();
+        Open();
+        PumpUntilLogged(log, before + "GET /api/app-build 200" + Environment.NewLine + "GET /index.html 200");
+        Assert.Equal("build 2: index.html", File.ReadAllText(Path.Combine(Shell, "index.html")));
     }
 
     [Fact]
@@ -152,7 +159,7 @@ public sealed class AccountingWindowTests : IDisposable
     {
         var served = ServedBuild2();
         File.WriteAllText(Path.Combine(served, "css", "account.css"), "");
-        Directory.CreateDirectory(Shell);
+        Open().Close();
         File.WriteAllText(Path.Combine(Shell, "build.txt"), "build 1");
 
         using var server = Serve(served, out var log);
