@@ -102,9 +102,9 @@ public sealed class AccountingWindowTests : IDisposable
         var core = Web(Open()).CoreWebView2;
 
         // Reaching Process.Start shows here as Mono's Win32Exception: it can't shell-execute a URL.
-        var web = new CoreWebView2NewWindowRequestedEventArgs("https://example.com/help");
-        Assert.IsType<Win32Exception>(Record.Exception(() => Raise(core, nameof(CoreWebView2.NewWindowRequested), web)));
-        Assert.True(web.Handled);
+        var link = new CoreWebView2NewWindowRequestedEventArgs("https://example.com/help");
+        Assert.IsType<Win32Exception>(Record.Exception(() => Raise(core, nameof(CoreWebView2.NewWindowRequested), link)));
+        Assert.True(link.Handled);
 
         var mail = new CoreWebView2NewWindowRequestedEventArgs("mailto:help@example.com");
         Assert.Null(Record.Exception(() => Raise(core, nameof(CoreWebView2.NewWindowRequested), mail)));
